@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
+using Index = TalroLia.Entity.Types.Index;
 
 namespace TalroLia.Entity.Api
 {
