@@ -1166,12 +1166,12 @@ namespace TalroLia.Entity.Api
             IDbTransaction trans)
         {
             // A view is removed by deleting each mutable member entity through its
-            // "<member>_identifier" value. Members with no such Guid are skipped, and nothing is
+            // "<alias>_identifier" value. Members with no such Guid are skipped, and nothing is
             // deleted from the view itself. This branch does not log queries.
             if (model.IsView)
             {
                 foreach (var me in model.MemberEntity.Where(me => me.Mutable))
-                    if (entity.TryGetGuid(me.Name + "_identifier", out var entityID))
+                    if (entity.TryGetGuid(me.Alias + "_identifier", out var entityID))
                     {
                         var cmd = PrepareRemove(delegator, me.Name, entityID);
                         cmd.Connection = connection;

@@ -242,13 +242,13 @@ namespace TalroLia.Entity.Api
 
             };
             // The type side is joined on the parent key fields of the relation named by
-            // TypeEntityRelation, matched to type.parentId. That relation must exist on the type
-            // model.
+            // TypeEntityRelation, matched to type.parentId (with ids) or to the same key fields of
+            // the type Attr model. That relation must exist on the type model.
             foreach (KeyMap km in typeModel.Relation[model.Attr.TypeEntityRelation].KeyMap)
             {
                 // This relies on MemberEntity keeping its declared order: index 1 is "type" and
                 // index 2 is "attr".
-                viewModel.MemberEntity[1].KeyMap.Add(new KeyMap { FieldName = "m." + km.RelatedFieldName, RelatedFieldName = "type.parentId" });
+                viewModel.MemberEntity[1].KeyMap.Add(new KeyMap { FieldName = "m." + km.RelatedFieldName, RelatedFieldName = useId ? "type.parentId" : "type." + km.FieldName });
             }
             if (useId)
             {

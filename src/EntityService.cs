@@ -17,6 +17,7 @@ public class EntityService : IEntityService
     public EntityService(IOptions<EntityOptions> options,
                          IDataAccessBuilder dataAccessBuilder)
     {
+        DataAccess.ShowSql = options.Value.ShowSql;
         // A group whose data source name matches nothing passes null to Build.
         foreach (var group in options.Value.Groups) {
             var optionsDataSource = options.Value.DataSources.FirstOrDefault(x => x.Name == group.DataSource);

@@ -1197,6 +1197,7 @@ namespace TalroLia.Entity.Api
 				case MemberEntityJoin.RightInner:
 					return "RIGHT OUTER JOIN";
 				case MemberEntityJoin.LeftOuter:
+				case MemberEntityJoin.LeftJoin:
 				case MemberEntityJoin.LeftInner:
 					return "LEFT OUTER JOIN";
 				case MemberEntityJoin.FullOuter:

@@ -1,0 +1,1 @@
+INSERT INTO public.check_log (step) VALUES ('post')

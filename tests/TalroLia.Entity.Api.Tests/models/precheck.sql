@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS public.check_log (step text, at timestamp DEFAULT now())
