@@ -849,6 +849,7 @@ namespace TalroLia.Entity.Api
             // stamp or CRUD event.
             if (entities == null || entities.Count == 0) return;
             dataHelper.StoreAll(this, entities);
+            foreach (IEntity entity in entities) { entity.IsCreated = true; entity.IsDirty = false; }
             // Model names are de-duplicated, so a batch with many entities of one model stamps
             // that model once.
             UpdateModelStamp(this, entities.Select(ent => ent.ModelName).Distinct().ToArray());
@@ -863,6 +864,7 @@ namespace TalroLia.Entity.Api
         public void StoreAll(EntityCollection entities, int transactionId)
         {
             dataHelper.StoreAll(this, entities, transactionId);
+            foreach (IEntity entity in entities) { entity.IsCreated = true; entity.IsDirty = false; }
             Collection<string> tup;
             if (toUpdate.TryGetValue(transactionId, out tup))
                 if (entities != null)

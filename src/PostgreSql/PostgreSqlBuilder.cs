@@ -284,7 +284,9 @@ namespace TalroLia.Entity.Api
 			var identifier = GetIdentifier(del, model.Name);
 			var fields = StoredFields(del, model).ToList();
 			var columns = string.Join(", ", fields.Select(f => GetFieldName(f.Name, null)));
-			var values = string.Join(", ", fields.Select(ProcedureParameter));
+			// A field with a default gets it in place of a null value.
+			string Value(Field f) => string.IsNullOrEmpty(f.Default) ? ProcedureParameter(f) : $"COALESCE({ProcedureParameter(f)}, {f.Default})";
+			var values = string.Join(", ", fields.Select(Value));
 			var updated = fields.Where(f => GetFieldName(f.Name) != identifier).ToList();
 			var insert = $"INSERT INTO {table} ({columns}) VALUES ({values})";
 			var idParameter = "p_" + identifier;
@@ -295,7 +297,7 @@ namespace TalroLia.Entity.Api
 			else if (updated.Count == 0)
 				body = $"IF NOT EXISTS (SELECT 1 FROM {table} WHERE {GetFieldName(identifier, null)} = {idParameter}) THEN {insert}; END IF;";
 			else
-				body = $"UPDATE {table} SET {string.Join(", ", updated.Select(f => $"{GetFieldName(f.Name, null)} = {ProcedureParameter(f)}"))} WHERE {GetFieldName(identifier, null)} = {idParameter}; IF NOT FOUND THEN {insert}; END IF;";
+				body = $"UPDATE {table} SET {string.Join(", ", updated.Select(f => $"{GetFieldName(f.Name, null)} = {Value(f)}"))} WHERE {GetFieldName(identifier, null)} = {idParameter}; IF NOT FOUND THEN {insert}; END IF;";
 			yield return $"DROP PROCEDURE IF EXISTS {name}";
 			yield return $"CREATE PROCEDURE {name}({string.Join(", ", fields.Select(f => ProcedureParameter(f) + " " + ColumnType(del, f)))}) LANGUAGE plpgsql AS $$ BEGIN {body} END $$";
 		}
