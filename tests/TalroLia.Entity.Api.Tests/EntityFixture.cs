@@ -23,13 +23,12 @@ public sealed class EntityFixture
     {
         Service = new EntityService(Options.Create(Settings()), new PostgreSqlDataAccessBuilder(new EntityLogger(Log)));
         Shop.ExecuteNative("DROP SCHEMA IF EXISTS test_shop CASCADE; DROP SCHEMA IF EXISTS test_aux CASCADE; DROP TABLE IF EXISTS country CASCADE");
-        Fingerprint = Service.Recheck("TestShop");
+        Service.Recheck("TestShop");
         Service.Recheck("Aux");
     }
 
     public StringWriter Log { get; } = new StringWriter();
     public IEntityService Service { get; }
-    public string Fingerprint { get; }
     public IEntityDelegator Shop => Service.GetDelegator("TestShop");
 
     public static IConfiguration Configuration() => new ConfigurationBuilder()

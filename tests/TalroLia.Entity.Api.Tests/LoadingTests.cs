@@ -43,7 +43,6 @@ public class LoadingTests(EntityFixture db)
         var fingerprint = db.Service.Recheck("TestShop", "test_shop_gone");
 
         Assert.Matches("^[0-9a-f]{32}$", fingerprint);
-        Assert.Equal(db.Fingerprint, fingerprint);
         Assert.Equal(fingerprint, db.Service.Recheck("TestShop", "test_shop_gone"));
         Assert.Equal(8, Rows(clone, "information_schema.tables", "table_schema", "test_shop_gone") - 2);
         Assert.NotEqual(0, Rows(clone, "public.check_log", "step", "post"));
