@@ -44,7 +44,8 @@ public class LoadingTests(EntityFixture db)
 
         Assert.Matches("^[0-9a-f]{32}$", fingerprint);
         Assert.Equal(fingerprint, db.Service.Recheck("TestShop", "test_shop_gone"));
-        Assert.Equal(8, Rows(clone, "information_schema.tables", "table_schema", "test_shop_gone") - 2);
+        // 8 tables and 2 views; IgnoreOnCheck leaves out Unchecked.
+        Assert.Equal(10, Rows(clone, "information_schema.tables", "table_schema", "test_shop_gone"));
         Assert.NotEqual(0, Rows(clone, "public.check_log", "step", "post"));
         clone.Create("Customer", new Dictionary<string, object> { ["code"] = "C1", ["name"] = "Clone" });
         Assert.Equal(0, db.Shop.Count(new EntityQuery("Customer", "name", "Clone")));
@@ -64,6 +65,21 @@ public class LoadingTests(EntityFixture db)
         var thing = aux.Create("Thing", new Dictionary<string, object> { ["name"] = "t", ["added"] = 7 });
         Assert.Equal(7, aux.FindById("Thing", thing.EntityID)["added"]);
         Assert.Equal(thing.EntityID, thing["id"]);
+    }
+
+    [Fact]
+    public void CheckDataSourceRemovesTablesOrRunsInTheBackground()
+    {
+        var aux = db.Service.GetDelegator("Aux");
+        aux.Create("Thing", new Dictionary<string, object> { ["name"] = "kept?" });
+        EntityDelegator.CheckDataSource(aux.Name, true, false);
+        Assert.Equal(0, aux.Count(new EntityQuery("Thing")));
+
+        aux.ExecuteNative("DROP SCHEMA test_aux CASCADE");
+        Assert.NotEqual(Guid.Empty, EntityDelegator.CheckDataSource(aux.Name, false));
+        // The store procedure is the last thing that the check makes.
+        for (var i = 0; i < 200 && Rows(aux, "information_schema.routines", "routine_schema", "test_aux") == 0; i++) Thread.Sleep(50);
+        Assert.Equal(0, aux.Count(new EntityQuery("Thing")));
     }
 
     [Fact]
