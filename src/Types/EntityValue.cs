@@ -59,9 +59,6 @@ namespace TalroLia.Entity.Types
             }
         }
 
-        /// <summary>The names of the values that the entity holds.</summary>
-        public ICollection<string> Keys => values.Keys;
-
         public bool TryGetGuid(string field, out Guid value)
         {
             switch (this[field])
