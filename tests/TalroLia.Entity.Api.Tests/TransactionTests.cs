@@ -145,6 +145,9 @@ public class TransactionTests(EntityFixture db)
         Assert.DoesNotContain(callback.Calls, c => c.models.Contains("Log"));
         Assert.Equal(-1, crud.Last().TransactionId);
         Assert.Same(customer, crud.Last().Entities.Single());
+        var batch = new EntityCollection("Log") { shop.MakeEntityValue("Log") };
+        shop.StoreAll(batch);
+        Assert.Same(batch, crud.Last().Entities);
 
         var t = shop.BeginTransaction(IsolationLevel.ReadCommitted);
         shop.UpdateFields(new EntityQuery("Kind", "title", "none"), new[] { "title" }, new object[] { "x" }, t);
