@@ -285,13 +285,13 @@ namespace TalroLia.Entity.Api
             var identifier = sql.Identifier(del, query.Model);
             var entities = new EntityCollection(query.Model);
             var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+            // A view shows its identifier under its first mutable member's alias.
+            var viewIdentifier = identifier != EntityQuery.IdentifierKey && !del.UseId ? Array.IndexOf(names, identifier) : -1;
             foreach (var row in ReadRows(reader))
             {
                 var values = names.Select((n, i) => new KeyValuePair<string, object>(n, row[i])).ToList();
-                // A view shows its identifier under its first mutable member's alias.
-                var i = Array.IndexOf(names, identifier);
-                if (identifier != EntityQuery.IdentifierKey && !del.UseId && i >= 0)
-                    values.Add(new KeyValuePair<string, object>(EntityQuery.IdentifierKey, row[i]));
+                if (viewIdentifier >= 0)
+                    values.Add(new KeyValuePair<string, object>(EntityQuery.IdentifierKey, row[viewIdentifier]));
                 entities.Add(EntityValue.FromRow(del, query.Model, values));
             }
             return entities;
@@ -335,8 +335,7 @@ namespace TalroLia.Entity.Api
             cmd.CommandText = builder.GetSelectAllCommand(del, model.Name, "t") + $" WHERE t.\"{identifier}\" = @id";
             cmd.Parameters.Add(builder.GetInGuidParameter("id", entityId));
             LogQuery(cmd);
-            using (var reader = cmd.ExecuteReader())
-                return EntitiesFromReader(del, new EntityQuery(model.Name), reader).FirstOrDefault();
+            return EntitiesFromReader(del, new EntityQuery(model.Name), cmd.ExecuteReader()).FirstOrDefault();
         }
 
         /// <summary>
