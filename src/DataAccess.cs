@@ -1460,6 +1460,11 @@ namespace TalroLia.Entity.Api
             {
                 res.CommandText = builder.GetUpdateCommand(del, model, upFunctions, res.Parameters);
             }
+            else if (query.Links.Count > 0)
+            {
+                res.CommandText = builder.GetUpdateCommand(del, model, upFunctions, res.Parameters) +
+                                  builder.GetLinkedRowsCondition(del, query, res.Parameters);
+            }
             else
             {
                 var b = new StringBuilder();
@@ -1469,7 +1474,7 @@ namespace TalroLia.Entity.Api
                 builder.CreateQuery(del, query, res.Parameters, b, b1, "", "c");
 
                 // Unlike the find paths, there is no length guard here. This branch is only
-                // reached when the query has conditions, groups or links, so b1 is expected to
+                // reached when the query has conditions or groups, so b1 is expected to
                 // hold at least one joined condition.
                 b1.Remove(b1.Length - 5, 4);
                 b.AppendFormat(" WHERE {0} ", b1);
@@ -1491,6 +1496,11 @@ namespace TalroLia.Entity.Api
                 // The trailing ";" is added only when the statement has no WHERE clause.
                 res.CommandText = builder.GetUpdateFieldsCommand(del, model, fields, values, res.Parameters) + ";";
             }
+            else if (query.Links.Count > 0)
+            {
+                res.CommandText = builder.GetUpdateFieldsCommand(del, model, fields, values, res.Parameters) +
+                                  builder.GetLinkedRowsCondition(del, query, res.Parameters);
+            }
             else
             {
                 var b = new StringBuilder();
@@ -1511,9 +1521,10 @@ namespace TalroLia.Entity.Api
         {
             var res = PrepareCommand();
             var model = del.EntityModels[query.Model];
-            // Only ConditionGroups are passed to the delete. Conditions and Links on the query are
-            // not part of this statement.
-            res.CommandText = builder.GetDeleteByConditionCommand(del, model, query.ConditionGroups, res.Parameters);
+            // With links, the delete is restricted to the rows that the query and its links select.
+            res.CommandText = query.Links.Count == 0
+                ? builder.GetDeleteByConditionCommand(del, model, query.ConditionGroups, res.Parameters)
+                : "DELETE FROM " + builder.GetTableName(del, model) + builder.GetLinkedRowsCondition(del, query, res.Parameters);
             return res;
         }
 
@@ -1649,8 +1660,8 @@ namespace TalroLia.Entity.Api
                 aliases.Add(query.EntityQuery.Id,
                     new Tuple<string, string>("t0", query.EntityQuery.Model));
                 res.CommandText = builder.GetFindFieldsCommand(del, query, builder.GetTableName(del,
-                    query.EntityQuery.Model), aliases) + builder.GetOrderByCommand(query, aliases) +
-                                  builder.GetGroupByCommand(del, query, aliases);
+                    query.EntityQuery.Model), aliases) + builder.GetGroupByCommand(del, query, aliases) +
+                                  builder.GetOrderByCommand(query, aliases);
                 res.CommandText = builder.GetLimitCommand(res.CommandText, query.Limit, query.Offset);
             }
             else

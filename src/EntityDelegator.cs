@@ -867,6 +867,7 @@ namespace TalroLia.Entity.Api
             foreach (IEntity entity in entities) { entity.IsCreated = true; entity.IsDirty = false; }
             Collection<string> tup;
             if (toUpdate.TryGetValue(transactionId, out tup))
+            {
                 if (entities != null)
                 {
                     String model = entities.ModelName;
@@ -874,11 +875,10 @@ namespace TalroLia.Entity.Api
                         tup.Add(model);
                 }
                 else
-                {
                     foreach (IEntity entity in entities.Where(entity => !tup.Contains(entity.ModelName)))
                         tup.Add(entity.ModelName);
-                    CRUD?.Invoke(this, new CRUDEventArgs() { Entities = entities, TransactionId = transactionId });
-                }
+                CRUD?.Invoke(this, new CRUDEventArgs() { Entities = entities, TransactionId = transactionId });
+            }
         }
 
         /// <summary>
@@ -1358,7 +1358,7 @@ namespace TalroLia.Entity.Api
         /// <param name="upFunctions">The collection of functions to be executed in the entities</param>
         public void Update(EntityQuery query, Collection<UpdateFunction> upFunctions)
         {
-            dataHelper.Update(this, query, upFunctions);
+            dataHelper.Update(this, ExpandQuery(query), upFunctions);
             // The model named in the query is stamped right after the data layer call; views
             // containing it are stamped too.
             UpdateModelStamp(this, query.Model);
@@ -1372,7 +1372,7 @@ namespace TalroLia.Entity.Api
         /// <param name="transactionId">Current transaction's identifier</param>
         public void Update(EntityQuery query, Collection<UpdateFunction> upFunctions, Int32 transactionId)
         {
-            dataHelper.Update(this, query, upFunctions, transactionId);
+            dataHelper.Update(this, ExpandQuery(query), upFunctions, transactionId);
             Collection<string> tup;
             // Inside a transaction, the stamp is deferred by recording the model until commit or
             // rollback.

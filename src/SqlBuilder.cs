@@ -629,6 +629,25 @@ namespace TalroLia.Entity.Api
 		}
 
 		/// <summary>
+		/// Method for building the WHERE text of an update or delete whose query has links: the
+		/// rows are those whose identifier the query, its links and their conditions select.
+		/// </summary>
+		/// <param name="del">IEntityDelegator.</param>
+		/// <param name="query">Query with links.</param>
+		/// <param name="pars">Parameters.</param>
+		/// <returns>Condition text.</returns>
+		public virtual string GetLinkedRowsCondition(IEntityDelegator del, EntityQuery query, IDataParameterCollection pars)
+		{
+			var identifier = GetIdentifier(del, query.Model);
+			var select = new StringBuilder($"SELECT t0.\"{identifier}\" FROM {GetTableName(del, query.Model)} t0");
+			var where = new StringBuilder();
+			CreateQuery(del, query, pars, select, where, "t", "c");
+			if (where.Length >= 5)
+				select.AppendFormat(" WHERE {0}", where.Remove(where.Length - 5, 4));
+			return $" WHERE \"{identifier}\" IN ({select})";
+		}
+
+		/// <summary>
 		/// Method for building sql command to remove from 'Attr' tables.
 		/// </summary>
 		/// <param name="del">IEntityDelegator.</param>

@@ -297,9 +297,16 @@ namespace TalroLia.Entity.Api
             return entities;
         }
 
+        /// <summary>
+        /// The values of the fields asked for, in their order: the select puts projected fields
+        /// ("prefix.field") after the model's own, and adds the order-by fields.
+        /// </summary>
         protected override List<object[]> FieldsFromReader(IEntityDelegator del, EntityQuery query, IDataReader reader, string[] fields)
         {
-            return ReadRows(reader);
+            var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
+            var columns = fields.Select(f => names.Contains(f) ? names.IndexOf(f)
+                : names.IndexOf(f == EntityQuery.IdentifierKey ? sql.Identifier(del, query.Model) : f.ToLowerInvariant())).ToArray();
+            return ReadRows(reader).Select(row => columns.Select(i => row[i]).ToArray()).ToList();
         }
 
         protected override Collection<object[]> FunctionFromReader(IEntityDelegator del, EntityQuery query, IDataReader reader,

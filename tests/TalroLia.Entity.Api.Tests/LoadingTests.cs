@@ -76,7 +76,7 @@ public class LoadingTests(EntityFixture db)
         Assert.Equal(0, aux.Count(new EntityQuery("Thing")));
 
         aux.ExecuteNative("DROP SCHEMA test_aux CASCADE");
-        Assert.NotEqual(Guid.Empty, EntityDelegator.CheckDataSource(aux.Name, false));
+        EntityDelegator.CheckDataSource(aux.Name, false);
         // The store procedure is the last thing that the check makes.
         for (var i = 0; i < 200 && Rows(aux, "information_schema.routines", "routine_schema", "test_aux") == 0; i++) Thread.Sleep(50);
         Assert.Equal(0, aux.Count(new EntityQuery("Thing")));

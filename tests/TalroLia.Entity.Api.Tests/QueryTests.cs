@@ -140,8 +140,8 @@ public class QueryTests
             return q;
         }
 
-        var rows = shop.FindFields(WithBuyer(), new[] { "amount", "buyer.name" });
-        Assert.Equal(new[] { "5:bob-ray", "10:Ann Lee", "20:Ann Lee" }, rows.Select(r => $"{r[0]:0}:{r[1]}"));
+        var rows = shop.FindFields(WithBuyer(), new[] { "buyer.name", "customer" });
+        Assert.Equal(new[] { "bob-ray:Q2", "Ann Lee:Q1", "Ann Lee:Q1" }, rows.Select(r => string.Join(":", r)));
         Assert.Equal("bob-ray", shop.FindValues(WithBuyer())[0]["buyer.name"]);
     }
 
@@ -188,6 +188,14 @@ public class QueryTests
         var names = Customers().AddCondition("city", Op.Equal, "Paris");
         names.Fields.Add("name");
         Assert.Equal(new[] { "Ann Lee", "bob-ray" }, shop.ExecuteQuery(names).Select(r => r[0]));
+
+        var all = new EntityQuery("Purchase");
+        var byCustomer = new Query(all);
+        byCustomer.Fields.Add(Tuple.Create(all.Id, new[] { "customer" }));
+        byCustomer.Functions.Add(Tuple.Create(all.Id, new SimpleFunction(SimpleFunctionType.Sum, "amount")));
+        byCustomer.OrderBy.Add(Tuple.Create(all.Id, "customer", false));
+        var sums = shop.ExecuteQuery(byCustomer).Select(r => $"{r[0]}:{r[1]:0}").ToList();
+        Assert.Equal(sums.IndexOf("Q1:30") + 1, sums.IndexOf("Q2:5"));
     }
 
     [Fact]
@@ -213,6 +221,17 @@ public class QueryTests
         Assert.InRange((DateTime)ugo["born"], DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(5));
         shop.UpdateFields(bulk, new[] { "age", "vip" }, new object[] { 7, true });
         Assert.Equal(new object[] { 7, 7 }, Ages());
+
+        foreach (var code in new[] { "U1", "U2" })
+            shop.Create("Purchase", new Dictionary<string, object> { ["customer"] = code, ["amount"] = 1m, ["quantity"] = 1 });
+        object[] Quantities() => shop.FindFields(new EntityQuery("Purchase").AddCondition("customer", Op.StartsWith, "U").AddOrderBy("customer"), new[] { "quantity" }).Select(r => r[0]).ToArray();
+        var ofUma = new EntityQuery("Purchase").AddCondition("customer::name", Op.Equal, "Uma");
+        shop.Update(ofUma, new UpdateFunction(UpdateFunctionType.Increment, "quantity", 4));
+        Assert.Equal(new object[] { 1, 5 }, Quantities());
+        shop.UpdateFields(new EntityQuery("Purchase").AddLink("customer", "code", new EntityQuery("Customer", "name", "Uma")), new[] { "quantity" }, new object[] { 8 });
+        Assert.Equal(new object[] { 1, 8 }, Quantities());
+        shop.Remove(ofUma);
+        Assert.Equal(new object[] { 1 }, Quantities());
 
         shop.Remove(new EntityQuery("Customer", "code", "U2"));
         Assert.Equal(new object[] { 7 }, Ages());

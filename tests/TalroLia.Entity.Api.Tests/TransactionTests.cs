@@ -153,6 +153,8 @@ public class TransactionTests(EntityFixture db)
         shop.UpdateFields(new EntityQuery("Kind", "title", "none"), new[] { "title" }, new object[] { "x" }, t);
         shop.Store(customer, t);
         Assert.Equal(t, crud.Last().TransactionId);
+        shop.StoreAll(batch, t);
+        Assert.Same(batch, crud.Last().Entities);
         Assert.DoesNotContain(callback.Calls, c => c.models.Contains("Kind"));
         shop.Commit(t);
         Assert.Equal(new[] { "ProductKinds", "Kind", "CustomerTotals", "Customer" }, callback.WaitFor("Kind").models);
