@@ -115,6 +115,7 @@ namespace TalroLia.Entity.Api
                 {
                     var cmd = PrepareRemove(del, modelName, entityId);
                     cmd.Connection = connection;
+                    LogQuery(cmd);
                     cmd.ExecuteNonQuery();
                 }
                 catch (Exception ex)
@@ -1147,6 +1148,7 @@ namespace TalroLia.Entity.Api
             {
                 var text = File.ReadAllText(filePath);
                 command.CommandText = text;
+                LogQuery(command);
                 command.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1167,7 +1169,7 @@ namespace TalroLia.Entity.Api
         {
             // A view is removed by deleting each mutable member entity through its
             // "<alias>_identifier" value. Members with no such Guid are skipped, and nothing is
-            // deleted from the view itself. This branch does not log queries.
+            // deleted from the view itself.
             if (model.IsView)
             {
                 foreach (var me in model.MemberEntity.Where(me => me.Mutable))
@@ -1176,6 +1178,7 @@ namespace TalroLia.Entity.Api
                         var cmd = PrepareRemove(delegator, me.Name, entityID);
                         cmd.Connection = connection;
                         if (trans != null) cmd.Transaction = trans;
+                        LogQuery(cmd);
                         cmd.ExecuteNonQuery();
                     }
             }
@@ -1205,6 +1208,7 @@ namespace TalroLia.Entity.Api
             // The command joins the transaction only when one is given. In that case, connection
             // has to be the transaction's own connection.
             if (trans != null) cmd.Transaction = trans;
+            LogQuery(cmd);
             try
             {
                 cmd.ExecuteNonQuery();

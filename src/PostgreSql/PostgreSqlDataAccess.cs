@@ -125,6 +125,7 @@ namespace TalroLia.Entity.Api
                 connection.Open();
                 var cmd = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname = @name", connection);
                 cmd.Parameters.AddWithValue("name", database);
+                LogQuery(cmd);
                 if (cmd.ExecuteScalar() != null) return false;
                 cmd = new NpgsqlCommand($"CREATE DATABASE \"{database.Replace("\"", "\"\"")}\"", connection);
                 LogQuery(cmd);
@@ -215,6 +216,7 @@ namespace TalroLia.Entity.Api
             cmd.Transaction = trans;
             cmd.CommandText = "SELECT prokind FROM pg_proc WHERE oid = to_regproc(@name)";
             cmd.Parameters.Add(new NpgsqlParameter("name", procedure));
+            LogQuery(cmd);
             var isProcedure = cmd.ExecuteScalar() is char kind && kind == 'p';
             cmd.Parameters.Clear();
             builder.AddParameters(cmd.Parameters, values);

@@ -120,6 +120,22 @@ public class LoadingTests(EntityFixture db)
         var log = db.Log.ToString();
         Assert.Contains("SELECT  t0.* FROM test_shop.Customer t0 WHERE (t0.\"name\" = @c_0_0 )", log);
         Assert.Contains("Parameters" + Environment.NewLine + "c_0_0: Nobody", log);
+
+        var note = db.Shop.Create("Note", new Dictionary<string, object> { ["body"] = "logged" });
+        db.Shop.Remove("Note", note.EntityID);
+        log = db.Log.ToString();
+        Assert.Contains("test_shop.Note_update" + Environment.NewLine + "Parameters", log);
+        Assert.Contains("p_body: logged", log);
+        Assert.Contains("DELETE FROM test_shop.Note WHERE _identifier = @id" + Environment.NewLine + "Parameters" + Environment.NewLine + "id: " + note.EntityID, log);
+
+        DataAccess.ShowSql = false;
+        try
+        {
+            db.Log.GetStringBuilder().Clear();
+            db.Shop.Remove("Note", db.Shop.Create("Note", new Dictionary<string, object>()).EntityID);
+            Assert.Empty(db.Log.ToString());
+        }
+        finally { DataAccess.ShowSql = true; }
     }
 
     [Fact]
