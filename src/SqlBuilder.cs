@@ -511,13 +511,16 @@ namespace TalroLia.Entity.Api
 			var ab = new StringBuilder();
 			var tableName = GetTableName(del, model);
 			var attrTableName = GetTableName(del, tpModel);
+			// As in GetFindAttrCommand, type rows are keyed by "id" and linked through "parentId"
+			// when the delegator uses ids.
+			var idField = del.UseId ? "id" : "attrid";
 			tb.AppendFormat(
-				"SELECT type.attrid FROM {0}Attr type, {1} mt WHERE mt.{2} = {3} AND type.attrName = {4} AND ",
-				attrTableName, tableName, GetIdentifier(del, model.Name), GetParameter("id"), GetParameter("name"));
+				"SELECT type.{5} FROM {0}Attr type, {1} mt WHERE mt.{2} = {3} AND type.attrName = {4} AND ",
+				attrTableName, tableName, GetIdentifier(del, model.Name), GetParameter("id"), GetParameter("name"), idField);
 			ab.AppendFormat("SELECT attr.attrid, attr.attrvalue FROM {0}Attr attr, {0} mt WHERE mt.{1} = {2} AND ",
 			tableName, GetIdentifier(del, model.Name), GetParameter("id"));
 			foreach (var r in typeAttrRel.KeyMap)
-				tb.AppendFormat("type.{0} = mt.{1} AND ", GetFieldName(r.FieldName), GetFieldName(r.RelatedFieldName));
+				tb.AppendFormat("type.{0} = mt.{1} AND ", del.UseId ? "parentId" : GetFieldName(r.FieldName), GetFieldName(r.RelatedFieldName));
 			tb.Remove(tb.Length - 5, 5);
 			foreach (var r in attrRel.KeyMap)
 				ab.AppendFormat("attr.{0} = mt.{1} AND ", GetFieldName(r.RelatedFieldName), GetFieldName(r.FieldName));
@@ -525,8 +528,8 @@ namespace TalroLia.Entity.Api
 			// Returns a single attribute value selected by name. A type with no stored value still
 			// gives one row, with a null value.
 			b.AppendFormat(
-				"SELECT attr.attrvalue as attrvalue FROM \n ({0}) type \n LEFT OUTER JOIN ({1}) attr ON (type.attrid = attr.attrid)",
-				tb, ab);
+				"SELECT attr.attrvalue as attrvalue FROM \n ({0}) type \n LEFT OUTER JOIN ({1}) attr ON (type.{2} = attr.attrid)",
+				tb, ab, idField);
 
 			return b.ToString();
 		}

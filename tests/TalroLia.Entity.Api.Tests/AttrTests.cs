@@ -43,6 +43,22 @@ public class AttrTests(EntityFixture db)
     }
 
     [Fact]
+    public void AttributeValuesAreFoundInAGroupWithIds()
+    {
+        var aux = db.Service.GetDelegator("Aux");
+        var shape = aux.Create("Shape", new Dictionary<string, object> { ["title"] = "square" });
+        foreach (var (name, order) in new[] { ("side", 1), ("color", 2) })
+            aux.Create("ShapeAttr", new Dictionary<string, object> { ["parentId"] = shape.EntityID, ["attrName"] = name, ["orderIndex"] = order });
+        var id = aux.Create("Tile", new Dictionary<string, object> { ["shape"] = shape.EntityID }).EntityID;
+
+        aux.UpdateAttrValue(id, "Tile", "color", "red");
+        Assert.Equal("red", aux.FindAttrValue(id, "Tile", "color"));
+        Assert.Equal("red", aux.FindAttrValue(new[] { id }, "Tile", "color")[id]);
+        Assert.Equal("red", aux.FindAttrSingleValue(new EntityQuery("Tile", "id", id), "color"));
+        Assert.Equal("", aux.FindAttrValue(id, "Tile", "side"));
+    }
+
+    [Fact]
     public void UnknownEntitiesGiveNullOrAnEmptyCollection()
     {
         Assert.Null(db.Shop.FindAttrs("Product", Guid.NewGuid()));

@@ -77,8 +77,9 @@ public class LoadingTests(EntityFixture db)
 
         aux.ExecuteNative("DROP SCHEMA test_aux CASCADE");
         EntityDelegator.CheckDataSource(aux.Name, false);
-        // The store procedure is the last thing that the check makes.
-        for (var i = 0; i < 200 && Rows(aux, "information_schema.routines", "routine_schema", "test_aux") == 0; i++) Thread.Sleep(50);
+        // The store procedures, one a table, are the last things that the check makes.
+        var tables = aux.EntityModels.Count(m => !m.IsView && !m.Common);
+        for (var i = 0; i < 200 && Rows(aux, "information_schema.routines", "routine_schema", "test_aux") < tables; i++) Thread.Sleep(50);
         Assert.Equal(0, aux.Count(new EntityQuery("Thing")));
     }
 
