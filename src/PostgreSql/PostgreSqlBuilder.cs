@@ -157,9 +157,12 @@ namespace TalroLia.Entity.Api
 			return member == null ? EntityQuery.IdentifierKey : GetIdentifierAlias(member.Alias);
 		}
 
-		internal string Identifier(IEntityDelegator del, string modelName)
+		/// <summary>
+		/// The column that a field of the model is read from, as the selects write it.
+		/// </summary>
+		internal string ColumnName(IEntityDelegator del, string field, string modelName)
 		{
-			return GetIdentifier(del, modelName);
+			return GetFullFieldName(del, field, modelName);
 		}
 
 		protected override string GetIdentifierAlias(string alias)

@@ -284,7 +284,7 @@ namespace TalroLia.Entity.Api
 
         protected override EntityCollection EntitiesFromReader(IEntityDelegator del, EntityQuery query, IDataReader reader)
         {
-            var identifier = sql.Identifier(del, query.Model);
+            var identifier = sql.ColumnName(del, EntityQuery.IdentifierKey, query.Model);
             var entities = new EntityCollection(query.Model);
             var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
             // A view shows its identifier under its first mutable member's alias.
@@ -306,8 +306,7 @@ namespace TalroLia.Entity.Api
         protected override List<object[]> FieldsFromReader(IEntityDelegator del, EntityQuery query, IDataReader reader, string[] fields)
         {
             var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
-            var columns = fields.Select(f => names.Contains(f) ? names.IndexOf(f)
-                : names.IndexOf(f == EntityQuery.IdentifierKey ? sql.Identifier(del, query.Model) : f.ToLowerInvariant())).ToArray();
+            var columns = fields.Select(f => names.Contains(f) ? names.IndexOf(f) : names.IndexOf(sql.ColumnName(del, f, query.Model))).ToArray();
             return ReadRows(reader).Select(row => columns.Select(i => row[i]).ToArray()).ToList();
         }
 
