@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace TalroLia.Entity.Api;
@@ -10,8 +11,8 @@ public class EntityDelegatorContext : IEntityDelegatorContext
         = new Dictionary<string, string>(StringComparer.Ordinal);
 
     /// <summary>
-    /// The stack lives in an AsyncLocal, so it flows into awaited and spawned work; those flows
-    /// share one stack object, so a push or pop in one is seen by all.
+    /// The stack lives in an AsyncLocal, so it flows into awaited and spawned work. BeginScope
+    /// gives its flow a copy of the stack, so a scope begun in one flow is not seen by another.
     /// </summary>
     private static readonly AsyncLocal<Stack<Dictionary<string, string>>?> ScopeStack = new();
 
@@ -45,7 +46,8 @@ public class EntityDelegatorContext : IEntityDelegatorContext
 
     public IDisposable BeginScope(IReadOnlyDictionary<string, string> values)
     {
-        var stack = EnsureStack();
+        var outer = ScopeStack.Value;
+        var stack = outer == null ? new Stack<Dictionary<string, string>>() : new Stack<Dictionary<string, string>>(outer.Reverse());
         // Copies the outer scope so overrides here never change it; the top of the stack always
         // holds the full merged view.
         var newScope = new Dictionary<string, string>(stack.Count > 0 ? stack.Peek() : new Dictionary<string, string>(StringComparer.Ordinal),
@@ -60,7 +62,8 @@ public class EntityDelegatorContext : IEntityDelegatorContext
         }
 
         stack.Push(newScope);
-        return new Scope(stack);
+        ScopeStack.Value = stack;
+        return new Scope(outer);
     }
 
     private static Stack<Dictionary<string, string>> EnsureStack()
@@ -85,20 +88,19 @@ public class EntityDelegatorContext : IEntityDelegatorContext
 
     private sealed class Scope : IDisposable
     {
-        private readonly Stack<Dictionary<string, string>> stack;
+        private readonly Stack<Dictionary<string, string>>? outer;
         private bool disposed;
 
-        public Scope(Stack<Dictionary<string, string>> stack)
+        public Scope(Stack<Dictionary<string, string>>? outer)
         {
-            this.stack = stack;
+            this.outer = outer;
         }
 
         public void Dispose()
         {
-            // Dispose pops whatever is on top, not necessarily its own scope, so scopes must be
-            // disposed in reverse order of opening.
-            if (disposed || stack.Count == 0) return;
-            stack.Pop();
+            // Dispose gives the flow back the stack it had before this scope began.
+            if (disposed) return;
+            ScopeStack.Value = outer;
             disposed = true;
         }
     }

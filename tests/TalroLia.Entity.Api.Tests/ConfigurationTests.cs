@@ -47,6 +47,22 @@ public class ConfigurationTests
             Assert.Equal(("ann", "fr"), (context.Values[EntityDelegatorContextKeys.CurrentUser], context.Values["lang"]));
         }
         Assert.Equal(new[] { EntityDelegatorContextKeys.CurrentUser }, context.Values.Keys);
+
+        // Parallel flows under the open root scope each see only the scopes they began.
+        using var bothOpen = new Barrier(2);
+        string Flow(string name)
+        {
+            using (context.BeginScope(new Dictionary<string, string> { ["flow"] = name }))
+            {
+                bothOpen.SignalAndWait();
+                var seen = context.Values["flow"];
+                bothOpen.SignalAndWait();
+                return seen;
+            }
+        }
+        var flows = new[] { Task.Run(() => Flow("a")), Task.Run(() => Flow("b")) };
+        Assert.Equal(new[] { "a", "b" }, flows.Select(f => f.Result));
+        Assert.Equal(new[] { EntityDelegatorContextKeys.CurrentUser }, context.Values.Keys);
     }
 
     [Fact]
