@@ -126,7 +126,9 @@ namespace TalroLia.Entity.Api
                 if (this.commonModels.Contains(attrModel.Attr.TypeEntity))
                 {
                     CreateAttr(attrModel, sharedAttrs, this.UseId);
-                    CreateTypeAttr(attrModel, this.commonModels[attrModel.Attr.TypeEntity], sharedAttrs, this.UseId);
+                    // Common models of one type entity share its type Attr model, built once.
+                    if (!sharedAttrs.Contains(attrModel.Attr.TypeEntity + "Attr"))
+                        CreateTypeAttr(attrModel, this.commonModels[attrModel.Attr.TypeEntity], sharedAttrs, this.UseId);
                     CreateAttrView(attrModel, this.commonModels[attrModel.Attr.TypeEntity], sharedAttrs, this.UseId);
                 }
                 else

@@ -23,6 +23,17 @@ public class LoadingTests(EntityFixture db)
         Assert.True(shop.EntityModels["ProductAttrView"].IsView);
         Assert.True(db.Service.GetDelegator("Aux").UseId);
         Assert.True(shop.EntityModels["Country"].LastUpdate > DateTime.MinValue);
+
+        // Two common attribute models of one common type entity share its type Attr model.
+        var twins = new EntityOptions
+        {
+            ShowSql = true, DataSources = EntityFixture.Settings().DataSources,
+            Groups = new() { new EntityGroupOptions { Name = "Twins", DataSource = "Pg", UseId = true,
+                Models = new() { new EntityGroupModelConfig { Path = Path.Combine(AppContext.BaseDirectory, "models/twins.json") } } } }
+        };
+        var twin = new EntityService(Options.Create(twins), new PostgreSqlDataAccessBuilder()).GetDelegator("Twins");
+        Assert.True(twin.EntityModels["SortAttr"].Common);
+        Assert.True(twin.EntityModels["RightAttrView"].IsView);
     }
 
     [Fact]
