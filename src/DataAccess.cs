@@ -383,10 +383,8 @@ namespace TalroLia.Entity.Api
         {
             try
             {
-                // Aggregate throws on an empty, non-null fields array, and that exception goes
-                // through the rollback path.
                 if (GetTransaction(del, transactionId, out var trans,
-                        $"FindFields: {query} {(fields != null ? fields.Aggregate((a, b) => a + ", " + b) : null)}"))
+                        $"FindFields: {query} {(fields != null ? string.Join(", ", fields) : null)}"))
                 {
                     var cmd = PrepareFindFields(del, query, fields);
                     cmd.Connection = trans.Connection;
@@ -705,7 +703,7 @@ namespace TalroLia.Entity.Api
                 // empty sequence.
                 var funcS = sFuntions?.Count > 0 ? sFuntions?.Select(a => a.ToString()).Aggregate((a, b) => a + ", " + b) : "";
                 if (GetTransaction(del, transactionId, out var trans,
-                        $"Function: {query} {(fields != null ? fields.Aggregate((a, b) => a + ", " + b) : null)} {funcS}"))
+                        $"Function: {query} {(fields != null ? string.Join(", ", fields) : null)} {funcS}"))
                 {
                     var cmd = PrepareFunction(del, query, fields, sFuntions);
                     cmd.Connection = trans.Connection;
@@ -1640,8 +1638,9 @@ namespace TalroLia.Entity.Api
             var list = new Collection<string>();
             foreach (var s in query.GroupBy) list.Add(s);
 
+            // Empty names are skipped, as the select skips them.
             if (fields != null)
-                foreach (var s in fields)
+                foreach (var s in fields.Where(s => !string.IsNullOrEmpty(s)))
                     list.Add(s);
 
             foreach (var tuple in query.OrderBy) list.Add(tuple.Item1);

@@ -253,11 +253,12 @@ namespace TalroLia.Entity.Api
 			foreach (var f in query.Fields)
 			{
 				var al = alias[f.Item1];
-				foreach(var f1 in f.Item2)
+				// Empty names are skipped, as the select skips them.
+				foreach(var f1 in f.Item2.Where(f1 => f1 != string.Empty))
 					b.AppendFormat("{0}.\"{1}\",", al.Item1, GetFullFieldName(del, f1, al.Item2));
 			}
-			// If functions exist but no fields are selected, this removes the trailing space from
-			// " GROUP BY " and the clause is left with no columns.
+			// With functions but no plain selected fields there is nothing to group by.
+			if (b.Length == " GROUP BY ".Length) return string.Empty;
 			b.Remove(b.Length - 1, 1);
 
 			return b.ToString();
@@ -412,12 +413,15 @@ namespace TalroLia.Entity.Api
 			string tableName = GetTableName(del, model);
 			bool hasFieldLinks = EntityQueryLinkFieldExpand.HasFieldLinksInSubtree(query);
 
-			// Without links this is a single-table select whose alias is the bare prefix. If there
-			// are no conditions, the text ends in "WHERE " with nothing after it.
+			// Without links this is a single-table select whose alias is the bare prefix. WHERE is
+			// written only when there are conditions.
 			if (query.Links.Count == 0)
-				return string.Format("SELECT {0} {3}.* FROM {1} {3} WHERE {2}",
+			{
+				var conditions = GetConditionGroupText(del, model, query.ConditionGroups, pars, pprefix, prefix);
+				return string.Format("SELECT {0} {3}.* FROM {1} {3}{2}",
 					query.Distinct ? "DISTINCT" : string.Empty, tableName,
-					GetConditionGroupText(del, model, query.ConditionGroups, pars, pprefix, prefix), prefix);
+					conditions.Length > 0 ? " WHERE " + conditions : string.Empty, prefix);
+			}
 
 			// With links the root table takes alias prefix + "0". That matches the first alias
 			// CreateQuery hands out from an empty dictionary.
@@ -800,9 +804,9 @@ namespace TalroLia.Entity.Api
 					where.AppendFormat(
 						"({0}.\"{1}\" = {2}.\"{3}\") AND ",
 						curAlias.Item1,
-						GetFullFieldName(del, r.RelatedFieldName, model.Name),
+						GetFullFieldName(del, r.FieldName, model.Name),
 						nAlias,
-						GetFullFieldName(del, r.FieldName, l.RelatedQuery.Model));
+						GetFullFieldName(del, r.RelatedFieldName, l.RelatedQuery.Model));
 				}
 
 				// Only the top level uses the full variant. Deeper levels go through CreateQuery,

@@ -166,12 +166,15 @@ public class QueryTests
     public void FunctionsGroupByTheirFields()
     {
         var query = Purchases().AddOrderBy("customer");
-        var sums = shop.Function(query, new[] { "customer" }, new Collection<SimpleFunction>
+        var sums = shop.Function(query, new[] { "customer", "" }, new Collection<SimpleFunction>
         {
             new(SimpleFunctionType.Sum, "amount"), new(SimpleFunctionType.Count)
         });
         Assert.Equal(new[] { "Q1:30:2", "Q2:5:1" }, sums.Select(r => $"{r[0]}:{r[1]:0}:{r[2]}"));
         Assert.Equal(20m, Assert.Single(shop.Function(Purchases(), null, new SimpleFunction(SimpleFunctionType.Max, "amount")))[0]);
+        var t = shop.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+        Assert.Equal(20m, Assert.Single(shop.Function(Purchases(), Array.Empty<string>(), new SimpleFunction(SimpleFunctionType.Max, "amount"), t))[0]);
+        Assert.True(shop.Commit(t));
     }
 
     [Fact]
@@ -191,11 +194,15 @@ public class QueryTests
 
         var all = new EntityQuery("Purchase");
         var byCustomer = new Query(all);
-        byCustomer.Fields.Add(Tuple.Create(all.Id, new[] { "customer" }));
+        byCustomer.Fields.Add(Tuple.Create(all.Id, new[] { "customer", "" }));
         byCustomer.Functions.Add(Tuple.Create(all.Id, new SimpleFunction(SimpleFunctionType.Sum, "amount")));
         byCustomer.OrderBy.Add(Tuple.Create(all.Id, "customer", false));
         var sums = shop.ExecuteQuery(byCustomer).Select(r => $"{r[0]}:{r[1]:0}").ToList();
         Assert.Equal(sums.IndexOf("Q1:30") + 1, sums.IndexOf("Q2:5"));
+
+        var count = new Query(new EntityQuery("Purchase"));
+        count.Functions.Add(Tuple.Create(count.EntityQuery.Id, new SimpleFunction(SimpleFunctionType.Count)));
+        Assert.Equal(shop.Count(new EntityQuery("Purchase")), Convert.ToInt32(Assert.Single(shop.ExecuteQuery(count))[0]));
     }
 
     [Fact]
