@@ -89,10 +89,12 @@ namespace TalroLia.Entity.Api
         {
             get
             {
-                // The keys are read without taking the cache lock.
-                String[] r = new String[delegatorsCache.Keys.Count];
-                delegatorsCache.Keys.CopyTo(r, 0);
-                return r;
+                lock (delegatorsCache)
+                {
+                    String[] r = new String[delegatorsCache.Keys.Count];
+                    delegatorsCache.Keys.CopyTo(r, 0);
+                    return r;
+                }
             }
         }
 
@@ -104,8 +106,9 @@ namespace TalroLia.Entity.Api
         public static Guid CheckDataSource(String name, Boolean remove, bool async=true)
         {
             EntityDelegator d;
-            // This lookup also bypasses the cache lock. An unknown name yields Guid.Empty.
-            if (delegatorsCache.TryGetValue(name, out d))
+            // An unknown name yields Guid.Empty.
+            lock (delegatorsCache) delegatorsCache.TryGetValue(name, out d);
+            if (d != null)
                 return d.CheckDataSource(remove, async);
             return Guid.Empty;
         }
@@ -126,7 +129,8 @@ namespace TalroLia.Entity.Api
         {
             if (delegator == null) return false;
             EntityDelegator d;
-            return delegatorsCache.TryGetValue(delegator, out d) && d.Rollback(clientId, minutes);
+            lock (delegatorsCache) delegatorsCache.TryGetValue(delegator, out d);
+            return d != null && d.Rollback(clientId, minutes);
         }
 
         /// <summary>
@@ -169,6 +173,7 @@ namespace TalroLia.Entity.Api
             {
                 // The loop walks backwards so that RemoveAt(i) in the catch does not shift the
                 // indexes still to be visited.
+                lock (callback)
                 for (int i = callback.Count - 1; i >= 0; i--)
                 {
                     try
@@ -189,7 +194,7 @@ namespace TalroLia.Entity.Api
                             {
                                 try
                                 {
-                                    callback.Remove(call);
+                                    lock (callback) callback.Remove(call);
                                 }
                                 catch { }
                             }
@@ -259,7 +264,8 @@ namespace TalroLia.Entity.Api
         public static void UpdateModelStamp(String delegator, String[] models)
         {
             EntityDelegator d;
-            if (delegatorsCache.TryGetValue(delegator, out d))
+            lock (delegatorsCache) delegatorsCache.TryGetValue(delegator, out d);
+            if (d != null)
             {
                 UpdateModelStamp(d, models);
             }
@@ -1445,9 +1451,10 @@ namespace TalroLia.Entity.Api
             // single key in runningTrans.
             var clientId = GetClientId();
             Collection<Int32> trans;
-            if (!runningTrans.TryGetValue(clientId, out trans))
-                runningTrans[clientId] = trans = new Collection<Int32>();
-            trans.Add(result);
+            lock (runningTrans)
+                if (!runningTrans.TryGetValue(clientId, out trans))
+                    runningTrans[clientId] = trans = new Collection<Int32>();
+            lock (trans) trans.Add(result);
             return result;
         }
 
@@ -1798,11 +1805,13 @@ namespace TalroLia.Entity.Api
                 // Only transactions idle for longer than `minutes` are rolled back. For example,
                 // with `minutes` = 30, a transaction last active 45 minutes ago gives 45 > 30 and
                 // is rolled back, while one idle for exactly 30 minutes is kept.
-                foreach (Int32 id in ts.Where(t => (DateTime.Now - LastActivity(t)).TotalMinutes > minutes))
+                foreach (Int32 id in ts.Where(t => (DateTime.Now - LastActivity(t)).TotalMinutes > minutes).ToList())
                 {
-                    // Each stale transaction is rolled back directly and its listeners are told it
-                    // failed. The tracked model names are dropped without a stamp update.
+                    // Each stale transaction is rolled back directly, leaves the client's list and
+                    // its listeners are told it failed. The tracked model names are dropped without
+                    // a stamp update.
                     dataHelper.Rollback(id);
+                    ts.Remove(id);
                     toUpdate.Remove(id);
                     PropagateTransactionEvent(id, false);
                     rolledback++;
@@ -1812,7 +1821,7 @@ namespace TalroLia.Entity.Api
                 // the entry and returns false.
                 if (rolledback == count && count > 0)
                 {
-                    runningTrans.Remove(clientId);
+                    lock (runningTrans) runningTrans.Remove(clientId);
                     return true;
                 }
             }
@@ -1844,8 +1853,9 @@ namespace TalroLia.Entity.Api
             if (!callbacks.TryGetValue(Name, out callList))
                 callbacks[Name] = callList = new List<IDelegatorCallback>();
             // Registering the same callback twice has no effect.
-            if (!callList.Contains(call))
-                callList.Add(call);
+            lock (callList)
+                if (!callList.Contains(call))
+                    callList.Add(call);
             return DateTime.Now;
         }
 
