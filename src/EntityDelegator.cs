@@ -26,11 +26,11 @@ namespace TalroLia.Entity.Api
         /// registered. On that path nothing is cached, and `useId` is set only after the add
         /// succeeds.
         /// </summary>
-        internal static IEntityDelegator CreateDelegator(EntityDelegatorGroup gr, IDataAccess hepler, string delName, String delAlias, Boolean useId)
+        internal static IEntityDelegator CreateDelegator(EntityDelegatorGroup gr, IDataAccess helper, string delName, String delAlias, Boolean useId)
         {
             lock (delegatorsCache)
             {
-                EntityDelegator d = new EntityDelegator(gr, hepler, delName, delAlias);
+                EntityDelegator d = new EntityDelegator(gr, helper, delName, delAlias);
                 delegatorsCache.Add(d.Name, d);
                 d.UseId = useId;
                 return d;
@@ -295,13 +295,13 @@ namespace TalroLia.Entity.Api
 
         }
 
-        internal EntityDelegator(EntityDelegatorGroup gr, IDataAccess hepler,
+        internal EntityDelegator(EntityDelegatorGroup gr, IDataAccess helper,
             String delName, String delAlias)
         {
             Name = delName;
             Alias = delAlias;
             group = gr;
-            dataHelper = hepler;
+            dataHelper = helper;
             toUpdate = new Dictionary<int, Collection<string>>();
             runningTrans = new Dictionary<Guid, Collection<int>>();
             transListeners = new Dictionary<int, Collection<EventHandler<TransactionEventArgs>>>();
@@ -337,13 +337,13 @@ namespace TalroLia.Entity.Api
             dataHelper.Store(this, entity, transactionId);
             entity.IsCreated = true;
             entity.IsDirty = false;
-            Collection<String> tup;
+            Collection<String> changedModels;
             // The CRUD event for a transactional store is raised only when the transaction was
             // begun through this delegator.
-            if (toUpdate.TryGetValue(transactionId, out tup))
+            if (toUpdate.TryGetValue(transactionId, out changedModels))
             {
-                if (!tup.Contains(entity.ModelName))
-                    tup.Add(entity.ModelName);                
+                if (!changedModels.Contains(entity.ModelName))
+                    changedModels.Add(entity.ModelName);                
                 CRUD?.Invoke(this, new CRUDEventArgs() { Entities = new IEntity[] { entity }, TransactionId = transactionId });
             }            
         }
@@ -408,9 +408,9 @@ namespace TalroLia.Entity.Api
             modelName = GetMutableModel(modelName);
             if (modelName == null) return;
             dataHelper.Remove(this, modelName, entityId, transactionId);
-            Collection<String> tup;
-            if (toUpdate.TryGetValue(transactionId, out tup) && !tup.Contains(modelName))
-                tup.Add(modelName);
+            Collection<String> changedModels;
+            if (toUpdate.TryGetValue(transactionId, out changedModels) && !changedModels.Contains(modelName))
+                changedModels.Add(modelName);
         }
         #endregion
 
@@ -871,18 +871,18 @@ namespace TalroLia.Entity.Api
         {
             dataHelper.StoreAll(this, entities, transactionId);
             foreach (IEntity entity in entities) { entity.IsCreated = true; entity.IsDirty = false; }
-            Collection<string> tup;
-            if (toUpdate.TryGetValue(transactionId, out tup))
+            Collection<string> changedModels;
+            if (toUpdate.TryGetValue(transactionId, out changedModels))
             {
                 if (entities != null)
                 {
                     String model = entities.ModelName;
-                    if (!tup.Contains(model))
-                        tup.Add(model);
+                    if (!changedModels.Contains(model))
+                        changedModels.Add(model);
                 }
                 else
-                    foreach (IEntity entity in entities.Where(entity => !tup.Contains(entity.ModelName)))
-                        tup.Add(entity.ModelName);
+                    foreach (IEntity entity in entities.Where(entity => !changedModels.Contains(entity.ModelName)))
+                        changedModels.Add(entity.ModelName);
                 CRUD?.Invoke(this, new CRUDEventArgs() { Entities = entities, TransactionId = transactionId });
             }
         }
@@ -907,17 +907,17 @@ namespace TalroLia.Entity.Api
         {
             if (entities == null || entities.Count == 0) return;
             dataHelper.RemoveAll(this, entities, transactionId);
-            Collection<string> tup;
-            if (toUpdate.TryGetValue(transactionId, out tup))
+            Collection<string> changedModels;
+            if (toUpdate.TryGetValue(transactionId, out changedModels))
                 if (entities != null)
                 {
                     String model = entities.ModelName;
-                    if (!tup.Contains(model))
-                        tup.Add(model);
+                    if (!changedModels.Contains(model))
+                        changedModels.Add(model);
                 }
                 else
-                    foreach (IEntity entity in entities.Where(entity => !tup.Contains(entity.ModelName)))
-                        tup.Add(entity.ModelName);
+                    foreach (IEntity entity in entities.Where(entity => !changedModels.Contains(entity.ModelName)))
+                        changedModels.Add(entity.ModelName);
         }
 
         /// <summary>
@@ -1379,11 +1379,11 @@ namespace TalroLia.Entity.Api
         public void Update(EntityQuery query, Collection<UpdateFunction> upFunctions, Int32 transactionId)
         {
             dataHelper.Update(this, ExpandQuery(query), upFunctions, transactionId);
-            Collection<string> tup;
+            Collection<string> changedModels;
             // Inside a transaction, the stamp is deferred by recording the model until commit or
             // rollback.
-            if (toUpdate.TryGetValue(transactionId, out tup) && !tup.Contains(query.Model))
-                tup.Add(query.Model);
+            if (toUpdate.TryGetValue(transactionId, out changedModels) && !changedModels.Contains(query.Model))
+                changedModels.Add(query.Model);
         }
 
         /// <summary>
@@ -1408,9 +1408,9 @@ namespace TalroLia.Entity.Api
         public void UpdateFields(EntityQuery query, IList<string> fields, IList values, Int32 transactionId)
         {
             dataHelper.UpdateFields(this, ExpandQuery(query), fields, values, transactionId);
-            Collection<string> tup;
-            if (toUpdate.TryGetValue(transactionId, out tup) && !tup.Contains(query.Model))
-                tup.Add(query.Model);
+            Collection<string> changedModels;
+            if (toUpdate.TryGetValue(transactionId, out changedModels) && !changedModels.Contains(query.Model))
+                changedModels.Add(query.Model);
         }
 
         /// <summary>
@@ -1431,9 +1431,9 @@ namespace TalroLia.Entity.Api
         public void Remove(EntityQuery query, Int32 transactionId)
         {
             dataHelper.Remove(this, ExpandQuery(query), transactionId);
-            Collection<string> tup;
-            if (toUpdate.TryGetValue(transactionId, out tup) && !tup.Contains(query.Model))
-                tup.Add(query.Model);
+            Collection<string> changedModels;
+            if (toUpdate.TryGetValue(transactionId, out changedModels) && !changedModels.Contains(query.Model))
+                changedModels.Add(query.Model);
         }
 
         /// <summary>
@@ -1470,9 +1470,9 @@ namespace TalroLia.Entity.Api
             {
                 result = dataHelper.Commit(transactionId);
 
-                Collection<String> tup;
-                if (result && toUpdate.TryGetValue(transactionId, out tup))
-                    UpdateModelStamp(this, tup.Distinct().ToArray());
+                Collection<String> changedModels;
+                if (result && toUpdate.TryGetValue(transactionId, out changedModels))
+                    UpdateModelStamp(this, changedModels.Distinct().ToArray());
                 return result;
             }
             catch (Exception e)
@@ -1499,14 +1499,14 @@ namespace TalroLia.Entity.Api
             Collection<EventHandler<TransactionEventArgs>> toInvoke;
             if (transListeners.TryGetValue(transactionId, out toInvoke))
             {
-                foreach (var eve in toInvoke)
-                    eve(this, transArg);
+                foreach (var handler in toInvoke)
+                    handler(this, transArg);
             }
             // Per-transaction listeners fire once and are then discarded. Listeners registered
             // with RegisterListener(handler) fire for every committed or rolled-back transaction.
             transListeners.Remove(transactionId);
-            foreach (var eve in fullListeners)
-                eve(this, transArg);
+            foreach (var handler in fullListeners)
+                handler(this, transArg);
         }
 
 
@@ -1526,9 +1526,9 @@ namespace TalroLia.Entity.Api
                 // this delegator, which are the ones that have a toUpdate entry.
                 if (toUpdate.ContainsKey(transactionId))
                 {
-                    Collection<String> tup;
-                    if (toUpdate.TryGetValue(transactionId, out tup))
-                        UpdateModelStamp(this, tup.Distinct().ToArray());
+                    Collection<String> changedModels;
+                    if (toUpdate.TryGetValue(transactionId, out changedModels))
+                        UpdateModelStamp(this, changedModels.Distinct().ToArray());
                     var clientId = GetClientId();
                     Collection<Int32> trans;
                     if (runningTrans.TryGetValue(clientId, out trans)) trans.Remove(transactionId);
@@ -1664,7 +1664,7 @@ namespace TalroLia.Entity.Api
         /// <returns>The value of the single entity</returns>
         public IEntity SingleOrDefault(EntityQuery query)
         {
-            EntityCollection values = FindValues((PrepareForSingle(query)));
+            EntityCollection values = FindValues(PrepareForSingle(query));
             return values.Count == 0 ? null : values[0];
         }
 
@@ -1675,7 +1675,7 @@ namespace TalroLia.Entity.Api
         /// <returns>The entity found</returns>
         public IEntity SingleOrDefault(EntityQuery query, Int32 transactionId)
         {
-            EntityCollection values = FindValues((PrepareForSingle(query)), transactionId);
+            EntityCollection values = FindValues(PrepareForSingle(query), transactionId);
             return values.Count == 0 ? null : values[0];
         }
 
@@ -1710,8 +1710,8 @@ namespace TalroLia.Entity.Api
         {
             // Linked queries and set-operation queries are expanded first, so nested conditions
             // are rewritten too.
-            foreach(Link lik in source.Links){
-                ExpandQuery(lik.RelatedQuery);
+            foreach(Link link in source.Links){
+                ExpandQuery(link.RelatedQuery);
             }
             foreach (Tuple<EntityQuery, SetOp> t in source.SetOps)
             {
@@ -1726,9 +1726,9 @@ namespace TalroLia.Entity.Api
                 // map has related field "Owner", then links on that relation with a condition on
                 // Name.
                 if( ec.Field.Contains( "::" ) ){
-                    Int32 dex = ec.Field.IndexOf( "::" , 0 , StringComparison.InvariantCulture );
-                    String by = ec.Field.Substring( 0 , dex );
-                    String of = ec.Field.Substring( dex + 2 );
+                    Int32 index = ec.Field.IndexOf( "::" , 0 , StringComparison.InvariantCulture );
+                    String by = ec.Field.Substring( 0 , index );
+                    String of = ec.Field.Substring( index + 2 );
                     foreach (EntityModel m in EntityModels)
                     {
                         // Only the first key map of a relation is compared, so a relation with
