@@ -1366,7 +1366,7 @@ namespace TalroLia.Entity.Api
         protected virtual string PrepareFindFields(IEntityDelegator del, IDbCommand command, EntityQuery query,
             string[] fields, string qprefix, string pprefix, bool addOrderLimit)
         {
-            var t0 = qprefix;
+            var rootAlias = qprefix;
             var qHasFieldLinks = EntityQueryLinkFieldExpand.HasFieldLinksInSubtree(query);
             var qHasFilterLinks = EntityQueryLinkFieldExpand.HasFilterLinks(query);
             string sql;
@@ -1378,41 +1378,41 @@ namespace TalroLia.Entity.Api
             else
             {
                 var cmd = new StringBuilder();
-                var builder1 = new StringBuilder();
+                var where = new StringBuilder();
                 // With conditions or links the main table alias gets a "0" suffix ("t0" for prefix
-                // "t"). t0 is reassigned so that the later ORDER BY refers to the same alias.
-                t0 = qprefix + "0";
-                var sql2 = builder.GetFindFieldsCommand(del, query.Model, t0, fields, query);
+                // "t"). rootAlias is reassigned so that the later ORDER BY refers to the same alias.
+                rootAlias = qprefix + "0";
+                var select = builder.GetFindFieldsCommand(del, query.Model, rootAlias, fields, query);
                 if (qHasFieldLinks)
                 {
-                    var builderx = new StringBuilder();
-                    var builder0 = new StringBuilder();
-                    builder.CreateFieldJoins(del, query, command.Parameters, t0, builderx, builder0, pprefix);
-                    // The field-join select columns in builder0 have to go before the last " FROM
-                    // " of sql2, and the join clauses in builderx after it. LastIndexOf is used so
+                    var joins = new StringBuilder();
+                    var joinFields = new StringBuilder();
+                    builder.CreateFieldJoins(del, query, command.Parameters, rootAlias, joins, joinFields, pprefix);
+                    // The field-join select columns in joinFields have to go before the last " FROM
+                    // " of select, and the join clauses in joins after it. LastIndexOf is used so
                     // that a FROM inside an earlier subselect is not taken as the split point.
-                    var index = sql2.LastIndexOf(" FROM ", StringComparison.Ordinal);
-                    cmd.Append(sql2.Substring(0, index));
-                    cmd.Append(builder0);
-                    cmd.Append(sql2.Substring(index));
-                    cmd.Append(builderx);
+                    var index = select.LastIndexOf(" FROM ", StringComparison.Ordinal);
+                    cmd.Append(select.Substring(0, index));
+                    cmd.Append(joinFields);
+                    cmd.Append(select.Substring(index));
+                    cmd.Append(joins);
                 }
                 else
                 {
-                    cmd.Append(sql2);
+                    cmd.Append(select);
                 }
 
-                builder.CreateQuery(del, query, command.Parameters, cmd, builder1, qprefix,
+                builder.CreateQuery(del, query, command.Parameters, cmd, where, qprefix,
                     pprefix);
 
                 // CreateQuery leaves a trailing five-character joiner after the last condition in
-                // builder1. Remove(Length - 5, 4) drops four of those characters, so exactly one
+                // where. Remove(Length - 5, 4) drops four of those characters, so exactly one
                 // trailing character remains before the text is wrapped in WHERE. The length guard
                 // skips WHERE when no condition was written.
-                if (builder1.Length >= 5)
+                if (where.Length >= 5)
                 {
-                    builder1.Remove(builder1.Length - 5, 4);
-                    cmd.AppendFormat(" WHERE {0}", builder1);
+                    where.Remove(where.Length - 5, 4);
+                    cmd.AppendFormat(" WHERE {0}", where);
                 }
 
                 sql = cmd.ToString();
@@ -1420,7 +1420,7 @@ namespace TalroLia.Entity.Api
 
             if (addOrderLimit)
             {
-                sql += builder.GetOrderByCommand(del, query.Model, t0, query.OrderBy);
+                sql += builder.GetOrderByCommand(del, query.Model, rootAlias, query.OrderBy);
                 sql = builder.GetLimitCommand(sql, query.Limit, query.Offset);
             }
 
@@ -1579,19 +1579,17 @@ namespace TalroLia.Entity.Api
             var res = PrepareCommand();
             res.CommandType = CommandType.Text;
 
-            // This local StringBuilder hides the builder field, which is why the field is reached
-            // through this.builder.
-            var builder = new StringBuilder(header);
+            var sql = new StringBuilder(header);
             if (query.Conditions.Count > 0 || query.ConditionGroups.Groups.Count > 0 || query.Links.Count > 0)
             {
                 var b1 = new StringBuilder();
-                this.builder.CreateQuery(del, query, res.Parameters, builder, b1, "t", "c");
+                builder.CreateQuery(del, query, res.Parameters, sql, b1, "t", "c");
 
                 b1.Remove(b1.Length - 5, 4);
-                builder.AppendFormat(" WHERE {0} ", b1);
+                sql.AppendFormat(" WHERE {0} ", b1);
             }
 
-            res.CommandText = builder.ToString();
+            res.CommandText = sql.ToString();
             return res;
         }
 
@@ -1600,12 +1598,12 @@ namespace TalroLia.Entity.Api
         {
             var res = PrepareCommand();
             res.CommandType = CommandType.Text;
-            var builder = new StringBuilder(this.builder.GetFindFieldsCommand(fields, sFunctions));
+            var sql = new StringBuilder(builder.GetFindFieldsCommand(fields, sFunctions));
 
             if (query.Links.Count == 0 && query.Conditions.Count == 0 && query.ConditionGroups.Groups.Count == 0)
             {
-                builder.AppendFormat("FROM {0} t0 ",
-                    this.builder.GetTableName(del, query.Model));
+                sql.AppendFormat("FROM {0} t0 ",
+                    builder.GetTableName(del, query.Model));
             }
             else
             {
@@ -1613,22 +1611,22 @@ namespace TalroLia.Entity.Api
                 {
                     // With conditions but no links, the WHERE text comes directly from
                     // GetConditionGroupText and is not trimmed.
-                    builder.AppendFormat("FROM {0} t0 WHERE {1}",
-                        this.builder.GetTableName(del, query.Model),
-                        this.builder.GetConditionGroupText(del,
+                    sql.AppendFormat("FROM {0} t0 WHERE {1}",
+                        builder.GetTableName(del, query.Model),
+                        builder.GetConditionGroupText(del,
                             del.EntityModels[query.Model], query.ConditionGroups, res.Parameters, "c",
                             "t0"));
                 }
                 else
                 {
                     var b1 = new StringBuilder();
-                    builder.AppendFormat(" FROM {0} t0",
-                        this.builder.GetTableName(del, query.Model));
+                    sql.AppendFormat(" FROM {0} t0",
+                        builder.GetTableName(del, query.Model));
 
-                    this.builder.CreateQuery(del, query, res.Parameters, builder, b1, "t", "c");
+                    builder.CreateQuery(del, query, res.Parameters, sql, b1, "t", "c");
 
                     b1.Remove(b1.Length - 5, 4);
-                    builder.AppendFormat(" WHERE {0} ", b1);
+                    sql.AppendFormat(" WHERE {0} ", b1);
                 }
             }
 
@@ -1645,9 +1643,9 @@ namespace TalroLia.Entity.Api
 
             foreach (var tuple in query.OrderBy) list.Add(tuple.Item1);
 
-            res.CommandText = builder + this.builder.GetGroupByCommand("t0", list) +
-                              this.builder.GetOrderByCommand(del, query.Model, "t0", query.OrderBy);
-            res.CommandText = this.builder.GetLimitCommand(res.CommandText, query.Limit, query.Offset);
+            res.CommandText = sql + builder.GetGroupByCommand("t0", list) +
+                              builder.GetOrderByCommand(del, query.Model, "t0", query.OrderBy);
+            res.CommandText = builder.GetLimitCommand(res.CommandText, query.Limit, query.Offset);
             return res;
         }
 
@@ -1669,36 +1667,36 @@ namespace TalroLia.Entity.Api
             }
             else
             {
-                var cmd = new StringBuilder();
-                var build2 = new StringBuilder();
+                var from = new StringBuilder();
+                var where = new StringBuilder();
 
-                builder.CreateQuery(del, query.EntityQuery, res.Parameters, cmd, build2, "t", "c", aliases);
+                builder.CreateQuery(del, query.EntityQuery, res.Parameters, from, where, "t", "c", aliases);
 
-                var builder1 = new StringBuilder();
+                var clauses = new StringBuilder();
                 if (qHasFieldLinks)
                 {
-                    var builder2 = new StringBuilder();
+                    var joins = new StringBuilder();
                     // CreateQuery fills aliases with the root query's id. Without that entry, this
                     // lookup would throw.
                     var prefix = aliases[query.EntityQuery.Id].Item1;
-                    builder.CreateFieldJoins(del, query.EntityQuery, res.Parameters, prefix, builder2, "c",
+                    builder.CreateFieldJoins(del, query.EntityQuery, res.Parameters, prefix, joins, "c",
                         aliases);
-                    builder1.Append(builder2);
+                    clauses.Append(joins);
                 }
 
-                var cmd0 = builder.GetFindFieldsCommand(del, query, builder.GetTableName(del,
+                var select = builder.GetFindFieldsCommand(del, query, builder.GetTableName(del,
                     query.EntityQuery.Model), aliases);
 
-                builder1.Append(cmd);
-                if (build2.Length >= 5)
+                clauses.Append(from);
+                if (where.Length >= 5)
                 {
-                    build2.Remove(build2.Length - 5, 4);
-                    builder1.AppendFormat(" WHERE {0} ", build2);
+                    where.Remove(where.Length - 5, 4);
+                    clauses.AppendFormat(" WHERE {0} ", where);
                 }
 
-                builder1.AppendFormat(" {0} {1} ", builder.GetGroupByCommand(del, query, aliases),
+                clauses.AppendFormat(" {0} {1} ", builder.GetGroupByCommand(del, query, aliases),
                     builder.GetOrderByCommand(query, aliases));
-                res.CommandText = cmd0 + builder1;
+                res.CommandText = select + clauses;
                 res.CommandText = builder.GetLimitCommand(res.CommandText, query.Limit, query.Offset);
             }
 
