@@ -258,10 +258,7 @@ namespace TalroLia.Entity.Api
                 var trans = connection.BeginTransaction(IsolationLevel.ReadCommitted);
                 try
                 {
-                    var models = entities.Select(m => m.ModelName).Distinct().Aggregate((a, b) => a + ", " + b);
-                    // Only dirty entities are written. The models string is built but never used
-                    // here, and Aggregate on it would throw for an empty list, which the earlier
-                    // check prevents.
+                    // Only dirty entities are written.
                     foreach (var entity in entities.Cast<EntityValue>().Where(entity => entity.IsDirty))
                     {
                         OnStore(delegator, entity, connection, trans);
@@ -1171,7 +1168,7 @@ namespace TalroLia.Entity.Api
             if (model.IsView)
             {
                 foreach (var me in model.MemberEntity.Where(me => me.Mutable))
-                    if (entity.TryGetGuid(me.Alias + "_identifier", out var entityID))
+                    if (entity.TryGetGuid(me.Alias + EntityQuery.IdentifierKey, out var entityID))
                     {
                         var cmd = PrepareRemove(delegator, me.Name, entityID);
                         cmd.Connection = connection;
