@@ -859,11 +859,11 @@ namespace TalroLia.Entity.Api
 
 				// joinIndex is shared by reference across the whole recursion, so aliases j0, j1,
 				// ... are unique over the entire join tree, not just among siblings.
-				var alias_ = $"j{joinIndex++}";
+				var joinAlias = $"j{joinIndex++}";
 				var relMod = l.RelatedQuery.Model;
 				var tableName = GetTableName(del, relMod);
 				var prefix = l.Prefix ?? relMod;
-				// This is the index just used for alias_. For example alias "j3" gives the
+				// This is the index just used for joinAlias. For example alias "j3" gives the
 				// parameter suffix "_j3", so each join's ON-condition parameters have their own
 				// names.
 				var currIndex = $"_j{joinIndex - 1}";
@@ -876,7 +876,7 @@ namespace TalroLia.Entity.Api
 					onExpr.AppendFormat("({0}.\"{1}\" = {2}.\"{3}\")",
 						parentAlias,
 						GetFullFieldName(del, r.FieldName, parentModel),
-						alias_,
+						joinAlias,
 						GetFullFieldName(del, r.RelatedFieldName, relMod));
 				}
 
@@ -886,11 +886,11 @@ namespace TalroLia.Entity.Api
 				{
 					var relModel = del.EntityModels[relMod];
 					onExpr.Append(" AND ");
-					onExpr.Append(GetConditionGroupText(del, relModel, l.RelatedQuery.ConditionGroups, pars, parPrefix + currIndex, alias_));
+					onExpr.Append(GetConditionGroupText(del, relModel, l.RelatedQuery.ConditionGroups, pars, parPrefix + currIndex, joinAlias));
 				}
 
 				joinFrom.AppendFormat(" {0} {1} {2} ON ({3})",
-					GetJoinText(l.Join), tableName, alias_, onExpr);
+					GetJoinText(l.Join), tableName, joinAlias, onExpr);
 
 				if (selectFields != null)
 				{
@@ -900,18 +900,18 @@ namespace TalroLia.Entity.Api
 						// link. The prefix falls back to the related model name when the link has
 						// none.
 						selectFields.AppendFormat(", {0}.\"{1}\" AS \"{2}.{3}\"",
-							alias_, GetFullFieldName(del, fn, relMod), prefix, fn);
+							joinAlias, GetFullFieldName(del, fn, relMod), prefix, fn);
 					}
 				}
 
 				// This overload passes no select builder and registers aliases instead, so the
 				// joined tables can be referenced later by query id.
 				if (alias != null)
-					alias[l.RelatedQuery.Id] = new Tuple<string, string>(alias_, relMod);
+					alias[l.RelatedQuery.Id] = new Tuple<string, string>(joinAlias, relMod);
 
 				// The nested level joins against this join's alias and model, not the root, so
 				// multi-step paths chain one table to the next.
-				CreateFieldJoinsRecursive(del, l.RelatedQuery, alias_, relMod,
+				CreateFieldJoinsRecursive(del, l.RelatedQuery, joinAlias, relMod,
 					pars, joinFrom, selectFields, parPrefix + currIndex, ref joinIndex, alias);
 			}
 		}
@@ -963,13 +963,13 @@ namespace TalroLia.Entity.Api
 				// Every nested group gets its own prefix from its position ("_1", "_2", ...), so
 				// parameter names stay unique across sibling groups. The direct conditions use
 				// "_0".
-				var tmp = GetConditionGroupText(del, model, g, pars, parPrefix + "_" + index, alias);
-				if (tmp != string.Empty)
+				var groupText = GetConditionGroupText(del, model, g, pars, parPrefix + "_" + index, alias);
+				if (groupText != string.Empty)
 				{
 					// A length above one means the opening "(" already has content after it, so
 					// the connector goes only between parts and never right after the bracket.
 					if (b.Length > 1) b.AppendFormat(" {0} ", join);
-					b.Append(tmp);
+					b.Append(groupText);
 				}
 			}
 			b.Append(")");
@@ -1343,7 +1343,7 @@ namespace TalroLia.Entity.Api
 				}
 			}
 
-			var s = slist.Aggregate("(SELECT ", (current, s) => current + pre + ".\"" + GetFieldName(s) + "\", ");
+			var s = slist.Aggregate("(SELECT ", (current, column) => current + pre + ".\"" + GetFieldName(column) + "\", ");
 
 			foreach (var f in fields)
 			{
@@ -1353,7 +1353,7 @@ namespace TalroLia.Entity.Api
 			// at least one key column. With none, it removes "Y " from "BY ".
 			s = s.Remove(s.Length - 2, 2);
 			s += " FROM " + GetTableName(del, me.Name) + " " + pre + GetMemberEntityFilter(del, meModel, me, pre) + " GROUP BY ";
-			s = slist.Aggregate(s, (current, s) => current + pre + ".\"" + GetFieldName(s) + "\", ");
+			s = slist.Aggregate(s, (current, column) => current + pre + ".\"" + GetFieldName(column) + "\", ");
 			s = s.Remove(s.Length - 2, 2);
 			s += ")";
 
