@@ -103,9 +103,9 @@ namespace TalroLia.Entity.Api
             var group = GetGroup(newDelegator.Group);
             group.FinishDelegator(newDelegator.Name, origin);
         }
-        internal EntityDelegatorGroup(string n)
+        internal EntityDelegatorGroup(string name)
         {
-            Name = n;
+            Name = name;
         }
         internal IList<string> IgnoreOnNotify { get; set; }
         internal IList<string> DisableOnConflict { get; set; }
@@ -551,9 +551,9 @@ namespace TalroLia.Entity.Api
             // Registering a name again replaces its cache with a fresh copy of the common models.
             // It also appends a second entry to delegators.
             this.modelsCache[delegatorName] = models = [];
-            foreach (EntityModel s in commonModels)
+            foreach (EntityModel model in commonModels)
             {
-                models.Add(s);
+                models.Add(model);
             }
 
             delegators.Add([delegatorName, alias]);

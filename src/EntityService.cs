@@ -20,9 +20,9 @@ public class EntityService : IEntityService
         DataAccess.ShowSql = options.Value.ShowSql;
         // A group whose data source name matches nothing passes null to Build.
         foreach (var group in options.Value.Groups) {
-            var optionsDataSource = options.Value.DataSources.FirstOrDefault(x => x.Name == group.DataSource);
-            var groupConfig = dataAccessBuilder.Build(optionsDataSource);
-            EntityDelegatorGroup.LoadGroupConfig(group, optionsDataSource, groupConfig);
+            var dataSource = options.Value.DataSources.FirstOrDefault(x => x.Name == group.DataSource);
+            var dataAccess = dataAccessBuilder.Build(dataSource);
+            EntityDelegatorGroup.LoadGroupConfig(group, dataSource, dataAccess);
         }
     }
 
